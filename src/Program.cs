@@ -63,9 +63,12 @@ internal static class Program
         Check(lookup.Vendor("00:00:0C:00:00:01").Contains("Cisco", StringComparison.OrdinalIgnoreCase));
         var parsed = new System.Collections.Generic.Dictionary<string,string>();
         Check(VendorUpdater.ParseCsv("Registry,Assignment,Organization Name\nMA-L,00000C,\"Cisco, Inc.\"\n",6,parsed) == 1 && parsed["00000C"] == "Cisco, Inc.");
+        Check(VendorUpdater.ParseCsv("Registry,Assignment,Organization Name,Organization Address\r\nMA-M,0055DA1,\" Nooks \"\"Ltd\"\" \",\"1 Via Roma,\r\nMilano IT\"\r\nMA-L,0050C2,Altro,x\r\nMA-M,0055DA2,Beta,\r\n", 7, parsed) == 2
+            && parsed.Count == 3 && parsed["0055DA1"] == "Nooks \"Ltd\"" && parsed["0055DA2"] == "Beta");
         ConfigureApplication();
         using var form = new WatchForm();
         form.VerifyUi();
+        Check(form.Probe(new HostStats(Parse("127.0.0.1"), 1), 1) is { Hostname: not "—" });
         File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "self-test.txt"), "PASS: IPv4, CIDR, lista, statistiche aggregate, disponibilità, retry, database IEEE, modalità Network predefinita, colonne e ordinamenti UI.");
     }
 
