@@ -173,13 +173,13 @@ internal sealed class WatchForm : Form
 
     private void Fill()
     {
-        IEnumerable<HostStats> rows = selection.Where(hosts.ContainsKey).Select(ip => hosts[ip]).ToArray();
-        if (sortColumn >= 0) { rows = descending ? rows.OrderByDescending(Key) : rows.OrderBy(Key); }
+        HostStats[] rows = selection.Where(hosts.ContainsKey).Select(ip => hosts[ip]).ToArray();
+        if (sortColumn >= 0) { rows = (descending ? rows.OrderByDescending(Key) : rows.OrderBy(Key)).ToArray(); }
         view.BeginUpdate();
         view.Items.Clear();
         view.Items.AddRange(rows.Select(h => new ListViewItem(Cells(h))).ToArray());
         view.EndUpdate();
-        scanStatus.Text = $"Scansione {scan}: {rows.Count(h => h.Online)} online su {rows.Count()}";
+        scanStatus.Text = $"Scansione {scan}: {rows.Count(h => h.Online)} online su {rows.Length}";
     }
 
     private async Task UpdateVendors()
