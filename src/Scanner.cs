@@ -162,7 +162,7 @@ internal sealed class MacLookup
                 local.Add((Program.Parse(address.Address.ToString()), Program.Parse(address.IPv4Mask.ToString()), nic.GetPhysicalAddress().ToString()));
             }
         }
-        string file = Path.Combine(AppContext.BaseDirectory, "ieee-vendors.tsv");
+        string file = VendorUpdater.DatabaseFile;
         if (File.Exists(file))
         {
             foreach (string line in File.ReadLines(file))
